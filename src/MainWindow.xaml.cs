@@ -147,8 +147,7 @@ namespace MOST_install
                 {
                     if (existingTask.State == TaskState.Disabled)
                     {
-                        Task_EnableDisable(taskName, "Enable");
-                        return true;
+                        return Task_EnableDisable(taskName, "Enable");
                     }
                     return true;
                 }
@@ -189,14 +188,18 @@ namespace MOST_install
             }
         }
 
-        private static void Task_EnableDisable(string taskName, string action)
+        private static bool Task_EnableDisable(string taskName, string action)
         {
-            Process.Start(new ProcessStartInfo
+            using (Process p = Process.Start(new ProcessStartInfo
             {
                 WindowStyle = ProcessWindowStyle.Hidden,
                 FileName = "schtasks.exe",
                 ArgumentList = { "/Change", "/TN", taskName, "/" + action }
-            });
+            }))
+            {
+                p.WaitForExit();
+                return p.ExitCode == 0;
+            }
         }
 
         private void CheckAdminPrivileges()
