@@ -107,6 +107,7 @@ namespace MOST_install
             catch (Exception ex)
             {
                 File.WriteAllText(Environment.CurrentDirectory + "\\last_error.log", ex.ToString());
+                MessageBox.Show("Můstek se nepodařilo nainstalovat: " + ex.Message, "Chyba", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
