@@ -89,17 +89,17 @@ namespace MOST_install
                             idx++;
                             if (is_ok_or_old)
                             {
-                                tb.Background = System.Windows.Media.Brushes.LightGreen;
+                                tb.Background = Brushes.LightGreen;
                                 tb.IsEnabled = false;
                             }
                             else
                             {
-                                tb.Background = System.Windows.Media.Brushes.OrangeRed;
+                                tb.Background = Brushes.OrangeRed;
                             }
                         }
                         else
                         {
-                            tb.Background = System.Windows.Media.Brushes.OrangeRed;
+                            tb.Background = Brushes.OrangeRed;
                         }
                     }
                 }
@@ -165,7 +165,7 @@ namespace MOST_install
 
                     td.Principal.UserId = (isAdmin ? "SYSTEM" : Environment.UserName);
                     td.Principal.LogonType = (isAdmin ? TaskLogonType.ServiceAccount : TaskLogonType.InteractiveToken);
-                    TimeTrigger tt = td.Triggers.Add(new TimeTrigger()
+                    td.Triggers.Add(new TimeTrigger()
                     {
                         StartBoundary = DateTime.Now.AddMinutes(delayMinutes).AddSeconds(5),
                         Repetition =
