@@ -60,7 +60,7 @@ namespace MOST_install
             };
             apiKeys.Children.Insert(apiKeys.Children.Count - 1, tb);
 
-            mama.Height += 30;
+            mainWindow.Height += 30;
             autor.Margin = new Thickness(500, autor.Margin.Top + 30, 0, 0);
             return tb;
         }
