@@ -66,7 +66,7 @@ namespace MOST_install
         }
 
 
-        private void startStop_Click(object sender, RoutedEventArgs e)
+        private void install_Click(object sender, RoutedEventArgs e)
         {
             if (!IsRunAsAdmin() && MessageBox.Show("Aplikace není spuštěna jako administrátor. Takto nainstalovaný můstek bude mít omezenou funkčnost. Bude fungovat pouze pokud budete přihlášení na počítači / vzdálené ploše", "!! Upozornění !!", MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.Cancel)
             {
